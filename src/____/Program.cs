@@ -6,8 +6,8 @@ namespace 数据备份
 {
     class Program
     {
-        static string localroot = AppConfig.LocalBackPath + "\\";
-        static string shareroot = AppConfig.RemoteShare+AppConfig.RemoteDBPath + "\\";
+        static string localroot = AppConfig.LocalBackPath + Path.DirectorySeparatorChar;
+        static string shareroot = AppConfig.RemoteShare+AppConfig.RemoteDBPath + Path.DirectorySeparatorChar;
         static string ftproot = AppConfig.FTPRoot;
         static string backpath = "";
         static void Main(string[] args)
@@ -15,7 +15,7 @@ namespace 数据备份
             string backType="";
             string bakFile="";
             string rarFile="";
-            string logpath = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath) + "\\backup.log";
+            string logpath = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "backup.log");
             ntpta.Common.Log log = new ntpta.Common.Log(logpath,true);
             if (args.Length == 1)
                 backType = args[0];
@@ -30,7 +30,7 @@ namespace 数据备份
             {
                 if (AppConfig.ShareBack)
                     Console.WriteLine(Login.Connect());
-                backpath = "\\" + DateTime.Now.ToString("yyyyMMdd");
+                backpath = Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                 if (!Directory.Exists(localroot + backpath))//是否存在
                     Directory.CreateDirectory(localroot + backpath);//不存在的话创建
 
@@ -39,7 +39,7 @@ namespace 数据备份
                     if (!Directory.Exists(shareroot + backpath))//是否存在
                         Directory.CreateDirectory(shareroot + backpath);//不存在的话创建
                 }
-                backpath += "\\";
+                backpath += Path.DirectorySeparatorChar;
                 string backdir="";
                 if (backType == "1")
                 {
@@ -54,7 +54,7 @@ namespace 数据备份
                             if (!Directory.Exists(shareroot + backdir))//是否存在
                                 Directory.CreateDirectory(shareroot + backdir);//不存在的话创建
                         }
-                        backdir = backdir + "\\";
+                        backdir = backdir + Path.DirectorySeparatorChar;
                         bakFile = database+"_full_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".bak";
                         rarFile = database + "_full_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".rar";
                         Console.WriteLine("正在完全备份【" + database + "】");
@@ -126,7 +126,7 @@ namespace 数据备份
                             if (!Directory.Exists(shareroot + backdir))//是否存在
                                 Directory.CreateDirectory(shareroot + backdir);//不存在的话创建
                         }
-                        backdir = backdir + "\\";
+                        backdir = backdir + Path.DirectorySeparatorChar;
                         bakFile = database + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".bak";
                         rarFile = database + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".rar";
                         Console.WriteLine("正在差异备份【" + database + "】");

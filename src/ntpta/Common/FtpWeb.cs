@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace ntpta.Common
+{
+    /// <summary>
+    /// FTP目录操作
+    /// </summary>
+    public class FtpWeb
+    {
+        private string server, remotePath, user, password;
+        /// <param name="remotePath">FTP上的起始目录，""为登录目录</param>
+        public FtpWeb(string server, string remotePath, string user, string password)
+        {
+            this.server = server;
+            this.remotePath = remotePath;
+            this.user = user;
+            this.password = password;
+        }
+        /// <summary>
+        /// 删除目录及其中的目录和文件，目录不存在时不做处理
+        /// </summary>
+        public void DeleteDir(string path)
+        {
+            FTP ftp = new FTP(server, user, password);
+            ftp.Connect();
+            Delete(ftp, remotePath == "" ? path : remotePath + "/" + path);
+            ftp.Disconnect();
+        }
+        private static void Delete(FTP ftp, string path)
+        {
+            Stream list = ftp.Data("MLSD " + path, "15");
+            if (list == null)
+                return;
+            List<string> entries = new List<string>();
+            using (StreamReader reader = new StreamReader(list, Encoding.UTF8))
+                for (string line; (line = reader.ReadLine()) != null; )
+                    entries.Add(line);
+            ftp.Command(null, "2");
+            foreach (string entry in entries)
+            {
+                string facts = ";" + entry.Substring(0, entry.IndexOf(' ')).ToLower(), name = path + "/" + entry.Substring(entry.IndexOf(' ') + 1);
+                if (facts.Contains(";type=dir;"))
+                    Delete(ftp, name);
+                else if (facts.Contains(";type=file;"))
+                    ftp.Command("DELE " + name, "2");
+            }
+            ftp.Command("RMD " + path, "2");
+        }
+    }
+}
