@@ -3,10 +3,11 @@
 set -e
 cd "$(dirname "$0")"
 data=/tmp/数据备份
-mkdir -p $data/db $data/share
+mkdir -p $data/db $data/share $data/ftp
 [ -f $data/db/db2.mdf ] || for db in db1 db2; do head -c 100000 /dev/urandom > $data/db/$db.mdf; done
 dotnet build -v q src/____ > /dev/null
 /usr/bin/python3 stubs/sqlserver.py 14330 $data/db & sql=$!
-trap 'kill $sql' EXIT
+/usr/bin/python3 -m pyftpdlib -i localhost -p 2121 -w -u backup -P backup -d $data/ftp 2> /dev/null & ftp=$!
+trap 'kill $sql $ftp' EXIT
 sleep 1
 PATH="$PWD/stubs:$PATH" LANG=C.UTF-8 mono src/____/bin/Debug/net48/数据备份.exe "$@" < /dev/null

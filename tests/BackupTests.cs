@@ -95,14 +95,29 @@ namespace 数据备份.Tests
             Assert.Equal(File.ReadAllBytes(archive), File.ReadAllBytes(Path.Combine(dir, "share", "db", today, "db1", Path.GetFileName(archive))));
         }
 
+        [Theory]
+        [InlineData("1")]
+        [InlineData("2")]
+        public void FTPBackUploadsArchive(string type)
+        {
+            string local = Run(type, "FTPBack=Y");
+            string archive = Archive(Path.Combine(local, today, "db1"));
+            Assert.Equal(File.ReadAllBytes(archive), File.ReadAllBytes(Path.Combine(standIns.Dir, "ftp", Path.GetFileName(dir), today, "db1", Path.GetFileName(archive))));
+            Assert.Contains("上传FTP成功", output);
+            Assert.DoesNotContain("【错误】", log);
+        }
+
         [Fact]
         public void FullBackupDeletesExpiredBackups()
         {
             string old = DateTime.Now.AddDays(-7).ToString("yyyyMMdd");
-            string[] roots = { Path.Combine(dir, "local"), Path.Combine(dir, "share", "db") };
+            string[] roots = { Path.Combine(dir, "local"), Path.Combine(dir, "share", "db"), Path.Combine(standIns.Dir, "ftp", Path.GetFileName(dir)) };
             foreach (string root in roots)
+            {
                 Directory.CreateDirectory(Path.Combine(root, old, "db1"));
-            Run("1", "ShareBack=Y");
+                File.WriteAllText(Path.Combine(root, old, "db1", "db1.rar"), "");
+            }
+            Run("1", "ShareBack=Y", "FTPBack=Y");
             foreach (string root in roots)
             {
                 Assert.False(Directory.Exists(Path.Combine(root, old)));
