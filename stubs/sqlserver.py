@@ -2,7 +2,7 @@
 """SQL Server stand-in: a small TDS 7.4 listener on localhost for the System.Data.SqlClient of Mono.
 Usage: sqlserver.py PORT DATADIR. Each database it holds is the file DATADIR/<db>.mdf.
 BACKUP DATABASE <db> TO DISK = <path> WITH INIT [, DIFFERENTIAL] , NAME = <name> writes that file to <path>;
-any other statement answers error 102."""
+BACKUP LOG [<db>] WITH NO_LOG and DBCC SHRINKDATABASE ([<db>]) succeed for a database it holds; any other statement answers error 102."""
 import os, re, shutil, socketserver, struct, sys
 
 DATA = sys.argv[2]
@@ -35,11 +35,15 @@ def execute(sql, args):
     """Runs one statement; args maps @names (lower case) to the values bound to them."""
     value = lambda token: args.get(token.lower(), token)
     m = re.fullmatch(r"\s*BACKUP\s+DATABASE\s+(\S+)\s+TO\s+DISK\s*=\s*(\S+)\s+WITH\s+INIT\s*(,\s*DIFFERENTIAL\s*)?,\s*NAME\s*=\s*\S+?\s*;?\s*", sql, re.I)
-    if not m:
+    shrink = re.fullmatch(r"\s*(?:BACKUP\s+LOG\s+\[(.*)\]\s+WITH\s+NO_LOG|DBCC\s+SHRINKDATABASE\s*\(\s*\[(.*)\]\s*\))\s*;?\s*", sql, re.I | re.S)
+    if not (m or shrink):
         return error(102, "Incorrect syntax near '%s'." % (sql.split() or [''])[0])
-    db, disk = value(m.group(1)), value(m.group(2))
+    db = value(m.group(1)) if m else (shrink.group(1) or shrink.group(2) or '').replace(']]', ']')
     if not os.path.isfile(os.path.join(DATA, db + '.mdf')):
         return error(911, "Database '%s' does not exist. Make sure that the name is entered correctly." % db)
+    if shrink:
+        return done()
+    disk = value(m.group(2))
     if not os.path.isdir(os.path.dirname(disk) or '.'):
         return error(3201, "Cannot open backup device '%s'. Operating system error 3(The system cannot find the path specified.)." % disk)
     shutil.copyfile(os.path.join(DATA, db + '.mdf'), disk)

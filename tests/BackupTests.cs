@@ -125,6 +125,20 @@ namespace 数据备份.Tests
             }
         }
 
+        [Theory]
+        [InlineData("Y", true)]
+        [InlineData("N", false)]
+        public void AutoShrinkDatabaseShrinksAfterFullBackup(string setting, bool shrunk)
+        {
+            Run("1", "AutoShrinkDatabase=" + setting);
+            foreach (string db in new[] { "db1", "db2" })
+            {
+                Assert.Equal(shrunk, output.Contains("成功压缩数据库【" + db + "】"));
+                Assert.Equal(shrunk, log.Contains("成功压缩数据库【" + db + "】"));
+            }
+            Assert.DoesNotContain("【错误】", log);
+        }
+
         [Fact]
         public void NoArgumentPrintsUsage()
         {

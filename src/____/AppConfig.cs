@@ -72,7 +72,7 @@ namespace 数据备份
         {
             get
             {
-                return new AppConfigHelper().ConnectionStrings["sqldb"].ToString().ToUpper() == "Y" ? true : false;
+                return new AppConfigHelper().AppSettings["AutoShrinkDatabase"].ToString().ToUpper() == "Y" ? true : false;
             }
         }
         /// <summary>

@@ -81,7 +81,7 @@ namespace 数据备份
                             log.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 压缩数据库...【" + database+"】");
                             Console.WriteLine("压缩数据库...【" + database + "】");
 
-                            ntpta.Database.SqlHelper.ExecuteNonQuery(AppConfig.LocalDBConnString, System.Data.CommandType.Text, "back log [" + database.Replace("]", "]]") + "] with no_log");//截断日志
+                            ntpta.Database.SqlHelper.ExecuteNonQuery(AppConfig.LocalDBConnString, System.Data.CommandType.Text, "backup log [" + database.Replace("]", "]]") + "] with no_log");//截断日志
                             ntpta.Database.SqlHelper.ExecuteNonQuery(AppConfig.LocalDBConnString, System.Data.CommandType.Text, "dbcc shrinkdatabase ([" + database.Replace("]", "]]") + "])");
 
                             Console.WriteLine("成功压缩数据库【" + database + "】");
