@@ -39,14 +39,15 @@ def execute(sql, args):
     if not (m or shrink):
         return error(102, "Incorrect syntax near '%s'." % (sql.split() or [''])[0])
     db = value(m.group(1)) if m else (shrink.group(1) or shrink.group(2) or '').replace(']]', ']')
-    if not os.path.isfile(os.path.join(DATA, db + '.mdf')):
+    source = os.path.join(DATA, db + '.mdf')
+    if not os.path.isfile(source):
         return error(911, "Database '%s' does not exist. Make sure that the name is entered correctly." % db)
     if shrink:
         return done()
     disk = value(m.group(2))
     if not os.path.isdir(os.path.dirname(disk) or '.'):
         return error(3201, "Cannot open backup device '%s'. Operating system error 3(The system cannot find the path specified.)." % disk)
-    shutil.copyfile(os.path.join(DATA, db + '.mdf'), disk)
+    shutil.copyfile(source, disk)
     return done()
 
 
@@ -68,7 +69,7 @@ def rpc_values(body):
 
 
 def read_message(stream):
-    kind, body = None, b''
+    body = b''
     while True:
         head = stream.read(8)
         if len(head) < 8:
