@@ -110,17 +110,18 @@ namespace 数据备份.Tests
         [Fact]
         public void FullBackupDeletesExpiredBackups()
         {
-            string old = DateTime.Now.AddDays(-7).ToString("yyyyMMdd");
+            string[] days = { DateTime.Now.AddDays(-6).ToString("yyyyMMdd"), DateTime.Now.AddDays(-7).ToString("yyyyMMdd"), DateTime.Now.AddDays(-9).ToString("yyyyMMdd") };
             string[] roots = { Path.Combine(dir, "local"), Path.Combine(dir, "share", "db"), Path.Combine(standIns.Dir, "ftp", Path.GetFileName(dir)) };
             foreach (string root in roots)
-            {
-                Directory.CreateDirectory(Path.Combine(root, old, "db1"));
-                File.WriteAllText(Path.Combine(root, old, "db1", "db1.rar"), "");
-            }
+                foreach (string day in days)
+                {
+                    Directory.CreateDirectory(Path.Combine(root, day, "db1"));
+                    File.WriteAllText(Path.Combine(root, day, "db1", "db1.rar"), "");
+                }
             Run("1", "ShareBack=Y", "FTPBack=Y");
             foreach (string root in roots)
             {
-                Assert.False(Directory.Exists(Path.Combine(root, old)));
+                Assert.Equal(new[] { true, false, false }, days.Select(day => Directory.Exists(Path.Combine(root, day))));
                 Assert.True(Directory.Exists(Path.Combine(root, today, "db1")));
             }
         }

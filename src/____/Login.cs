@@ -20,7 +20,10 @@ namespace 数据备份
             p.Start();
             p.StandardInput.Close();
 
-            return p.StandardOutput.ReadToEnd();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            p.Close();
+            return output;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 
@@ -88,27 +89,29 @@ namespace 数据备份
                             log.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 成功压缩数据库【" + database + "】");
                         }
                     }
-                    //清理掉DurationDays天前的备份文件
-                    DateTime tmpTime = DateTime.Now.AddDays(-1 * AppConfig.DurationDays);
-                    if (Directory.Exists(localroot + tmpTime.ToString("yyyyMMdd")))
+                    //清理掉DurationDays天前及更早的备份文件
+                    foreach (DateTime tmpTime in ExpiredDays(DateTime.Now.AddDays(-1 * AppConfig.DurationDays)))
                     {
-                        Console.WriteLine("清理过期备份..." + localroot + tmpTime.ToString("yyyyMMdd"));
-                        Directory.Delete(localroot + tmpTime.ToString("yyyyMMdd"), true);
-                        log.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 清理过期备份..." + localroot + tmpTime.ToString("yyyyMMdd"));
-                    }
-                    if (AppConfig.ShareBack)
-                    {
-                        if (Directory.Exists(shareroot + tmpTime.ToString("yyyyMMdd")))
+                        if (Directory.Exists(localroot + tmpTime.ToString("yyyyMMdd")))
                         {
-                            Directory.Delete(shareroot + tmpTime.ToString("yyyyMMdd"), true);
-                            log.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 清理过期备份..." + shareroot + tmpTime.ToString("yyyyMMdd"));
+                            Console.WriteLine("清理过期备份..." + localroot + tmpTime.ToString("yyyyMMdd"));
+                            Directory.Delete(localroot + tmpTime.ToString("yyyyMMdd"), true);
+                            log.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 清理过期备份..." + localroot + tmpTime.ToString("yyyyMMdd"));
                         }
-                    }
-                    if (AppConfig.FTPBack)
-                    {
-                        ntpta.Common.FtpWeb ftp;
-                        ftp = new ntpta.Common.FtpWeb(AppConfig.FTPServer, "", AppConfig.FTPUser, AppConfig.FTPPassword);
-                        ftp.DeleteDir(ftproot + "/" + tmpTime.ToString("yyyyMMdd").ToString());
+                        if (AppConfig.ShareBack)
+                        {
+                            if (Directory.Exists(shareroot + tmpTime.ToString("yyyyMMdd")))
+                            {
+                                Directory.Delete(shareroot + tmpTime.ToString("yyyyMMdd"), true);
+                                log.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 清理过期备份..." + shareroot + tmpTime.ToString("yyyyMMdd"));
+                            }
+                        }
+                        if (AppConfig.FTPBack)
+                        {
+                            ntpta.Common.FtpWeb ftp;
+                            ftp = new ntpta.Common.FtpWeb(AppConfig.FTPServer, "", AppConfig.FTPUser, AppConfig.FTPPassword);
+                            ftp.DeleteDir(ftproot + "/" + tmpTime.ToString("yyyyMMdd").ToString());
+                        }
                     }
                     log.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 清理过期备份结束");
                     Console.WriteLine("清理过期备份结束");
@@ -159,23 +162,48 @@ namespace 数据备份
             }
             log.WriteLine("");
         }
+        /// <summary>
+        /// 本地、共享和FTP上不晚于tmpTime的备份日期
+        /// </summary>
+        static SortedSet<DateTime> ExpiredDays(DateTime tmpTime)
+        {
+            List<string> dirs = new List<string>(Directory.GetDirectories(localroot));
+            if (AppConfig.ShareBack)
+                dirs.AddRange(Directory.GetDirectories(shareroot));
+            if (AppConfig.FTPBack)
+                dirs.AddRange(new ntpta.Common.FtpWeb(AppConfig.FTPServer, "", AppConfig.FTPUser, AppConfig.FTPPassword).GetDirs(ftproot));
+            SortedSet<DateTime> days = new SortedSet<DateTime>();
+            foreach (string dir in dirs)
+            {
+                DateTime day;
+                if (DateTime.TryParseExact(Path.GetFileName(dir), "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out day) && day <= tmpTime)
+                    days.Add(day);
+            }
+            return days;
+        }
         static void UploadFTP(string filename, string ftppath, string ftpfilename)
         {
             ntpta.Common.FTP ftp = new ntpta.Common.FTP(AppConfig.FTPServer, AppConfig.FTPUser, AppConfig.FTPPassword);
             ftp.Connect();
-            ftp.VerifyDir(AppConfig.FTPRoot + "/" + ftppath);
-
-            ftp.OpenUpload(filename, AppConfig.FTPRoot + "/" + ftppath + "/" + ftpfilename);
-            Console.Write("正在上传至FTP：");
-            int top = Console.CursorLeft;
-            int left = Console.CursorTop;
-            while (ftp.DoUpload() > 0L)
+            try
             {
-                int percent = (int)(ftp.BytesTotal * 100 / ftp.FileSize);
-                Console.SetCursorPosition(top, left);
-                Console.Write(percent.ToString() + "%");
+                ftp.VerifyDir(AppConfig.FTPRoot + "/" + ftppath);
+
+                ftp.OpenUpload(filename, AppConfig.FTPRoot + "/" + ftppath + "/" + ftpfilename);
+                Console.Write("正在上传至FTP：");
+                int top = Console.CursorLeft;
+                int left = Console.CursorTop;
+                while (ftp.DoUpload() > 0L)
+                {
+                    int percent = (int)(ftp.BytesTotal * 100 / ftp.FileSize);
+                    Console.SetCursorPosition(top, left);
+                    Console.Write(percent.ToString() + "%");
+                }
             }
-            ftp.Disconnect();
+            finally
+            {
+                ftp.Disconnect();
+            }
             Console.WriteLine("  上传FTP成功！");
         }
     }

@@ -38,11 +38,19 @@ namespace ntpta.Common
         {
             string[] host = server.Split(':');
             control = new TcpClient(host[0], host.Length > 1 ? int.Parse(host[1]) : 21);
-            reader = new StreamReader(control.GetStream(), Encoding.UTF8);
-            Command(null, "2");
-            if (Command("USER " + user, "23")[0] == '3')
-                Command("PASS " + password, "2");
-            Command("TYPE I", "2");
+            try
+            {
+                reader = new StreamReader(control.GetStream(), Encoding.UTF8);
+                Command(null, "2");
+                if (Command("USER " + user, "23")[0] == '3')
+                    Command("PASS " + password, "2");
+                Command("TYPE I", "2");
+            }
+            catch
+            {
+                control.Close();
+                throw;
+            }
         }
         /// <summary>
         /// 逐级创建路径中还不存在的目录
@@ -64,7 +72,15 @@ namespace ntpta.Common
             file = File.OpenRead(localFile);
             FileSize = file.Length;
             BytesTotal = 0;
-            data = Data("STOR " + remotePath, "1");
+            try
+            {
+                data = Data("STOR " + remotePath, "1");
+            }
+            catch
+            {
+                file.Close();
+                throw;
+            }
         }
         /// <summary>
         /// 上传下一块，返回其字节数，上传完时返回0
@@ -115,8 +131,16 @@ namespace ntpta.Common
             string reply = Command("PASV", "2");
             string[] n = reply.Substring(reply.IndexOf('(') + 1).Split(')')[0].Split(',');
             TcpClient client = new TcpClient(string.Join(".", n, 0, 4), int.Parse(n[4]) * 256 + int.Parse(n[5]));
-            if (Command(cmd, ok)[0] != '5')
-                return client.GetStream();
+            try
+            {
+                if (Command(cmd, ok)[0] != '5')
+                    return client.GetStream();
+            }
+            catch
+            {
+                client.Close();
+                throw;
+            }
             client.Close();
             return null;
         }

@@ -26,8 +26,34 @@ namespace ntpta.Common
         {
             FTP ftp = new FTP(server, user, password);
             ftp.Connect();
-            Delete(ftp, remotePath == "" ? path : remotePath + "/" + path);
+            try
+            {
+                Delete(ftp, remotePath == "" ? path : remotePath + "/" + path);
+            }
+            finally
+            {
+                ftp.Disconnect();
+            }
+        }
+        /// <summary>
+        /// 列出目录中的子目录名，目录不存在时返回空列表
+        /// </summary>
+        public List<string> GetDirs(string path)
+        {
+            List<string> dirs = new List<string>();
+            FTP ftp = new FTP(server, user, password);
+            ftp.Connect();
+            Stream list = ftp.Data("MLSD " + (remotePath == "" ? path : remotePath + "/" + path), "15");
+            if (list != null)
+            {
+                using (StreamReader reader = new StreamReader(list, Encoding.UTF8))
+                    for (string line; (line = reader.ReadLine()) != null; )
+                        if ((";" + line.Substring(0, line.IndexOf(' ')).ToLower()).Contains(";type=dir;"))
+                            dirs.Add(line.Substring(line.IndexOf(' ') + 1));
+                ftp.Command(null, "2");
+            }
             ftp.Disconnect();
+            return dirs;
         }
         private static void Delete(FTP ftp, string path)
         {
