@@ -43,34 +43,44 @@ namespace ntpta.Common
             List<string> dirs = new List<string>();
             FTP ftp = new FTP(server, user, password);
             ftp.Connect();
-            Stream list = ftp.Data("MLSD " + (remotePath == "" ? path : remotePath + "/" + path), "15");
-            if (list != null)
+            try
             {
-                using (StreamReader reader = new StreamReader(list, Encoding.UTF8))
-                    for (string line; (line = reader.ReadLine()) != null; )
-                        if ((";" + line.Substring(0, line.IndexOf(' ')).ToLower()).Contains(";type=dir;"))
-                            dirs.Add(line.Substring(line.IndexOf(' ') + 1));
-                ftp.Command(null, "2");
+                foreach (string[] entry in List(ftp, remotePath == "" ? path : remotePath + "/" + path) ?? new List<string[]>())
+                    if (entry[0].Contains(";type=dir;"))
+                        dirs.Add(entry[1]);
             }
-            ftp.Disconnect();
+            finally
+            {
+                ftp.Disconnect();
+            }
             return dirs;
         }
-        private static void Delete(FTP ftp, string path)
+        /// <summary>
+        /// 以MLSD列出目录，每项为{";事实;"（小写）, 名称}，目录不存在时返回null
+        /// </summary>
+        private static List<string[]> List(FTP ftp, string path)
         {
             Stream list = ftp.Data("MLSD " + path, "15");
             if (list == null)
-                return;
-            List<string> entries = new List<string>();
+                return null;
+            List<string[]> entries = new List<string[]>();
             using (StreamReader reader = new StreamReader(list, Encoding.UTF8))
                 for (string line; (line = reader.ReadLine()) != null; )
-                    entries.Add(line);
+                    entries.Add(new string[] { ";" + line.Substring(0, line.IndexOf(' ')).ToLower(), line.Substring(line.IndexOf(' ') + 1) });
             ftp.Command(null, "2");
-            foreach (string entry in entries)
+            return entries;
+        }
+        private static void Delete(FTP ftp, string path)
+        {
+            List<string[]> entries = List(ftp, path);
+            if (entries == null)
+                return;
+            foreach (string[] entry in entries)
             {
-                string facts = ";" + entry.Substring(0, entry.IndexOf(' ')).ToLower(), name = path + "/" + entry.Substring(entry.IndexOf(' ') + 1);
-                if (facts.Contains(";type=dir;"))
+                string name = path + "/" + entry[1];
+                if (entry[0].Contains(";type=dir;"))
                     Delete(ftp, name);
-                else if (facts.Contains(";type=file;"))
+                else if (entry[0].Contains(";type=file;"))
                     ftp.Command("DELE " + name, "2");
             }
             ftp.Command("RMD " + path, "2");
