@@ -31,7 +31,7 @@ namespace 数据备份.Tests
             string exe = Path.Combine(dir, "数据备份.exe");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "数据备份.exe"), exe);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ntpta.dll"), Path.Combine(dir, "ntpta.dll"));
-            XDocument config = XDocument.Load(Path.Combine(StandIns.Root, "src", "____", "App.config"));
+            XDocument config = XDocument.Load(Path.Combine(StandIns.Root, "src", "数据备份", "App.config"));
             config.Descendants("connectionStrings").Elements().Single().SetAttributeValue("connectionString", "Data Source=localhost," + standIns.SqlPort + ";User ID=sa;Password=sa");
             string[] defaults = { "ShareBack=N", "FTPBack=N", "LocalPath=" + Path.Combine(dir, "local"), "RemoteShare=" + Path.Combine(dir, "share"), "FTPServer=localhost:" + standIns.FtpPort, "FTPRoot=" + Path.GetFileName(dir) };
             foreach (string setting in defaults.Concat(settings))
