@@ -191,12 +191,12 @@ namespace 数据备份
 
                 ftp.OpenUpload(filename, AppConfig.FTPRoot + "/" + ftppath + "/" + ftpfilename);
                 Console.Write("正在上传至FTP：");
-                int top = Console.CursorLeft;
-                int left = Console.CursorTop;
+                int left = Console.CursorLeft;
+                int top = Console.CursorTop;
                 while (ftp.DoUpload() > 0L)
                 {
                     int percent = (int)(ftp.BytesTotal * 100 / ftp.FileSize);
-                    Console.SetCursorPosition(top, left);
+                    Console.SetCursorPosition(left, top);
                     Console.Write(percent.ToString() + "%");
                 }
             }
