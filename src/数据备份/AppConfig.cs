@@ -83,8 +83,7 @@ namespace 数据备份
             get
             {
                 string dbs = new AppConfigHelper().AppSettings["FullBackDatabase"].ToString();
-                string[] dbss = dbs.Split('|');
-                return dbss;
+                return dbs.Split('|');
             }
         }
         /// <summary>
@@ -95,8 +94,7 @@ namespace 数据备份
             get
             {
                 string dbs = new AppConfigHelper().AppSettings["DifferentialBackDatabase"].ToString();
-                string[] dbss = dbs.Split('|');
-                return dbss;
+                return dbs.Split('|');
             }
         }
         /// <summary>

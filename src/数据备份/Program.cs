@@ -110,7 +110,7 @@ namespace 数据备份
                         {
                             ntpta.Common.FtpWeb ftp;
                             ftp = new ntpta.Common.FtpWeb(AppConfig.FTPServer, "", AppConfig.FTPUser, AppConfig.FTPPassword);
-                            ftp.DeleteDir(ftproot + "/" + tmpTime.ToString("yyyyMMdd").ToString());
+                            ftp.DeleteDir(ftproot + "/" + tmpTime.ToString("yyyyMMdd"));
                         }
                     }
                     log.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 清理过期备份结束");
@@ -193,7 +193,7 @@ namespace 数据备份
                 Console.Write("正在上传至FTP：");
                 int left = Console.CursorLeft;
                 int top = Console.CursorTop;
-                while (ftp.DoUpload() > 0L)
+                while (ftp.DoUpload() > 0)
                 {
                     int percent = (int)(ftp.BytesTotal * 100 / ftp.FileSize);
                     Console.SetCursorPosition(left, top);
